@@ -116,7 +116,8 @@ namespace Datos.DatosMySQL
         }
         /// <summary>
         /// Because Conexion reopens the connection before the state check, the branch normally
-        /// runs, closing and disposing the connection while the field keeps the disposed object.
+        /// runs, closing and disposing the connection and clearing the field, so the next read of
+        /// Conexion creates and opens a new one.
         /// </summary>
         public void FinalizarSesion()
         {
@@ -124,6 +125,7 @@ namespace Datos.DatosMySQL
             {
                 MConexion.Close();
                 MConexion.Dispose();
+                MConexion = null;
             }
         }
         /// <summary>

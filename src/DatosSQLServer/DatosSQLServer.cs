@@ -65,6 +65,9 @@ namespace Datos.DatosSQLServer
             SqlCommand com = this.Conexion.CreateCommand();
             com.CommandType = CommandType.StoredProcedure;
             com.CommandText = procedimientoAlmacenado;
+            // permite que el commando use la transacción
+            // (SqlClient requires it before DeriveParameters while a transaction is pending).
+            com.Transaction = MTransaccion;
             // DeriveParameters asks the server for the procedure's parameter list, so the
             // connection must already be open and each call costs an extra round trip. On SQL
             // Server the list starts with the return value parameter, which is why parameter i
@@ -72,9 +75,6 @@ namespace Datos.DatosSQLServer
             System.Data.SqlClient.SqlCommandBuilder.DeriveParameters(com);
             // permite que desde mi commando se pueda usar la conexión
             com.Connection = this.Conexion;
-
-            // permite que el commando use la transacción
-            com.Transaction = MTransaccion;
 
             // Every command carries MTransaccion, so while a transaction is active every call runs
             // inside it, and once it ends commands run with no transaction.
@@ -129,8 +129,8 @@ namespace Datos.DatosSQLServer
         }
         /// <summary>
         /// Reading Conexion first reopens a closed connection, so the state is normally Open here
-        /// and the connection is closed and disposed; the field keeps the disposed object
-        /// afterwards.
+        /// and the connection is closed and disposed; the field is cleared afterwards, so the next
+        /// read of Conexion creates and opens a new connection.
         /// </summary>
         public void FinalizarSesion()
         {
@@ -138,6 +138,7 @@ namespace Datos.DatosSQLServer
             {
                 this.MConexion.Close();
                 this.MConexion.Dispose();
+                this.MConexion = null;
             }
         }
         /// <summary>
