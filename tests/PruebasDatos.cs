@@ -15,7 +15,7 @@ namespace Datos.Pruebas
     /// </summary>
     public class PruebasDatos
     {
-        private const string CadenaMySQL = "Server=127.0.0.1;Port=3306;Database=datos;Uid=datos;Pwd=datos;SslMode=Disabled";
+        private const string CadenaMySQL = ServidorTds.CadenaPorDefecto;
 
         private static readonly Lazy<ServidorTds> Servidor = new Lazy<ServidorTds>(() =>
         {
