@@ -119,6 +119,7 @@ namespace Datos.Pruebas
             datos.IniciarTransaccion();
             object abortada = Insertar(datos, "Abortada");
             Assert.Equal(abortada, datos.TraerValorEscalar("buscar_persona", abortada));
+            Assert.Throws<InvalidOperationException>(() => { datos.IniciarTransaccion(); });
             datos.AbortarTransaccion();
             Assert.Null(datos.TraerValorEscalar("buscar_persona", abortada));
 
@@ -148,8 +149,11 @@ namespace Datos.Pruebas
             Assert.Equal(1, datos.TraerValorEscalar("buscar_persona", 1, "sobra"));
             string nombre = Guid.NewGuid().ToString("N");
             datos.TraerValorEscalar("insertar_persona", nombre);
+            string otro = Guid.NewGuid().ToString("N");
+            Assert.Equal(1, datos.Ejecutar("insertar_persona", otro));
             DataTable todas = datos.TraerDataTable("listar_personas");
             Assert.Contains(todas.Rows.Cast<DataRow>(), f => nombre.Equals(f["nombre"]));
+            Assert.Contains(todas.Rows.Cast<DataRow>(), f => otro.Equals(f["nombre"]));
             datos.FinalizarSesion();
         }
 

@@ -190,8 +190,9 @@ namespace Datos.DatosMySQL
             for (var i = 0; i < cmd.Parameters.Count; i++)
             {
                 MySqlParameter param = cmd.Parameters[i];
-                if (param.Direction == ParameterDirection.InputOutput
-                    || param.Direction == ParameterDirection.Output)
+                // An output parameter with no element in args is not copied back.
+                if ((param.Direction == ParameterDirection.InputOutput
+                    || param.Direction == ParameterDirection.Output) && i < args.Length)
                     args.SetValue(param.Value, i);
             }
 
@@ -286,8 +287,8 @@ namespace Datos.DatosMySQL
         /// </summary>
         public void IniciarTransaccion()
         {
-            // A failed BeginTransaction is swallowed; after that, commands run outside any
-            // transaction and only EnTransaccion shows it.
+            // A failed BeginTransaction reaches the caller and leaves MTransaccion and
+            // EnTransaccion as they were, so a transaction already started is kept.
             try
             {
                 MTransaccion = Conexion.BeginTransaction();
@@ -295,8 +296,7 @@ namespace Datos.DatosMySQL
             }
             catch
             {
-                MTransaccion = null;
-                EnTransaccion = false;
+                throw;
             }
         }
         /// <summary>

@@ -203,11 +203,12 @@ namespace Datos.DatosSQLServer
             //leer parametros salida... si es que tiene
             int i = 0;
             // Output values are copied back into the caller's array, so callers must pass a real
-            // array, not a list of loose arguments, to see them.
+            // array, not a list of loose arguments, to see them; an output parameter with no
+            // element in args is not copied back.
             while (i < cmd.Parameters.Count)
             {
                 SqlParameter param = cmd.Parameters[i];
-                if (param.Direction == ParameterDirection.InputOutput || param.Direction == ParameterDirection.Output)
+                if ((param.Direction == ParameterDirection.InputOutput || param.Direction == ParameterDirection.Output) && i <= args.Length)
                     args.SetValue(param.Value, i - 1);
                 ++i;
             }
@@ -305,8 +306,8 @@ namespace Datos.DatosSQLServer
         /// </summary>
         public void IniciarTransaccion()
         {
-            // If BeginTransaction fails, the exception is swallowed and later commands run with no
-            // transaction; EnTransaccion is the only sign of this.
+            // If BeginTransaction fails, the exception reaches the caller and MTransaccion and
+            // EnTransaccion keep their values, so a transaction already started is kept.
             try
             {
                 this.MTransaccion = this.Conexion.BeginTransaction();
@@ -314,8 +315,7 @@ namespace Datos.DatosSQLServer
             }
             catch
             {
-                this.MTransaccion = null;
-                EnTransaccion = false;
+                throw;
             }
         }
         /// <summary>
