@@ -289,15 +289,8 @@ namespace Datos.DatosMySQL
         {
             // A failed BeginTransaction reaches the caller and leaves MTransaccion and
             // EnTransaccion as they were, so a transaction already started is kept.
-            try
-            {
-                MTransaccion = Conexion.BeginTransaction();
-                EnTransaccion = true;
-            }
-            catch
-            {
-                throw;
-            }
+            MTransaccion = Conexion.BeginTransaction();
+            EnTransaccion = true;
         }
         /// <summary>
         /// Confirma la transaccion.

@@ -308,15 +308,8 @@ namespace Datos.DatosSQLServer
         {
             // If BeginTransaction fails, the exception reaches the caller and MTransaccion and
             // EnTransaccion keep their values, so a transaction already started is kept.
-            try
-            {
-                this.MTransaccion = this.Conexion.BeginTransaction();
-                EnTransaccion = true;
-            }
-            catch
-            {
-                throw;
-            }
+            this.MTransaccion = this.Conexion.BeginTransaction();
+            EnTransaccion = true;
         }
         /// <summary>
         /// Confirma la transaccion.
