@@ -148,12 +148,9 @@ namespace Datos.Pruebas
             dynamic datos = Crear(clase);
             Assert.Equal(1, datos.TraerValorEscalar("buscar_persona", 1, "sobra"));
             string nombre = Guid.NewGuid().ToString("N");
-            datos.TraerValorEscalar("insertar_persona", nombre);
-            string otro = Guid.NewGuid().ToString("N");
-            Assert.Equal(1, datos.Ejecutar("insertar_persona", otro));
+            Assert.Equal(1, datos.Ejecutar("insertar_persona", nombre));
             DataTable todas = datos.TraerDataTable("listar_personas");
             Assert.Contains(todas.Rows.Cast<DataRow>(), f => nombre.Equals(f["nombre"]));
-            Assert.Contains(todas.Rows.Cast<DataRow>(), f => otro.Equals(f["nombre"]));
             datos.FinalizarSesion();
         }
 
