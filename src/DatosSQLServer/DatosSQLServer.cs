@@ -51,8 +51,7 @@ namespace Datos.DatosSQLServer
         //--------------------- private methods
         protected SqlConnection CrearConexion()
         {
-            SqlConnection result = new SqlConnection(this.MCadenaConexion);
-            return result;
+            return new SqlConnection(this.MCadenaConexion);
         }
 
         /// <summary>
@@ -72,7 +71,7 @@ namespace Datos.DatosSQLServer
             // connection must already be open and each call costs an extra round trip. On SQL
             // Server the list starts with the return value parameter, which is why parameter i
             // matches args[i - 1] elsewhere.
-            System.Data.SqlClient.SqlCommandBuilder.DeriveParameters(com);
+            SqlCommandBuilder.DeriveParameters(com);
             // permite que desde mi commando se pueda usar la conexión
             com.Connection = this.Conexion;
 
