@@ -257,9 +257,7 @@ namespace Datos.DatosMySQL
         {
             var cmd = Comando(procedimientoAlmacenado);
 
-            var respuesta = cmd.ExecuteScalar();
-
-            return respuesta;
+            return cmd.ExecuteScalar();
         }
         /// <summary>
         /// Toma un procedimiento almacenado y recupera su reponse.
@@ -277,9 +275,7 @@ namespace Datos.DatosMySQL
             CargarParametros(cmd, args);
 
             // Returns the first column of the first row, or null if there are no rows.
-            var respuesta = cmd.ExecuteScalar();
-
-            return respuesta;
+            return cmd.ExecuteScalar();
         }
 
         /// <summary>

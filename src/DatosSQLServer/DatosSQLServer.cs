@@ -274,9 +274,7 @@ namespace Datos.DatosSQLServer
         {
             SqlCommand cmd = this.Comando(procedimientoAlmacenado);
 
-            object respuesta = cmd.ExecuteScalar();
-
-            return respuesta;
+            return cmd.ExecuteScalar();
         }
         /// <summary>
         /// Toma un procedimiento almacenado y recupera su reponse.
@@ -295,9 +293,7 @@ namespace Datos.DatosSQLServer
 
             // ExecuteScalar returns the first column of the first row, or null when there are no
             // rows.
-            object respuesta = cmd.ExecuteScalar();
-
-            return respuesta;
+            return cmd.ExecuteScalar();
         }
 
         /// <summary>
