@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using MySql.Data.MySqlClient;
 
 namespace Datos.DatosMySQL
@@ -157,7 +156,7 @@ namespace Datos.DatosMySQL
         /// </summary>
         /// <param name="procedimientoAlmacenado">El nombre del procedimiento almacenado en la base de datos.</param>
         /// <returns>Retorna el numero de registros modificados en la base de datos.</returns>
-        /// <exception cref="SqlException">Cuando no puede ejecutar el comando.</exception>
+        /// <exception cref="MySqlException">Cuando no puede ejecutar el comando.</exception>
         /// <remarks>
         /// Si existen parametros de tipo salida, se debe de utilizar la funcion que recibe parametros.
         /// </remarks>
@@ -173,7 +172,7 @@ namespace Datos.DatosMySQL
         /// <param name="procedimientoAlmacenado">El nombre del procedimiento almacenado en la base de datos.</param>
         /// <param name="args">Los valores de los parametros del procedimiento almacenado.</param>
         /// <returns>Retorna el numero de registros modificados en la base de datos y los valores de parametros de salida.</returns>
-        /// <exception cref="SqlException">Cuando no puede ejecutar el comando.</exception>
+        /// <exception cref="MySqlException">Cuando no puede ejecutar el comando.</exception>
         /// <remarks>
         /// Indica que se espera un resultado a traves de ValorEscalar.
         /// </remarks>
@@ -249,7 +248,7 @@ namespace Datos.DatosMySQL
         /// </summary>
         /// <param name="procedimientoAlmacenado">El nombre del procedimiento almacenado en la base de datos.</param>
         /// <returns>Retorna el numero de registros modificados en la base de datos y los valores de parametros de salida.</returns>
-        /// <exception cref="SqlException">Cuando no puede ejecutar el comando.</exception>
+        /// <exception cref="MySqlException">Cuando no puede ejecutar el comando.</exception>
         /// <remarks>
         /// Indica que se espera un resultado a traves de ValorEscalar.
         /// </remarks>
@@ -265,7 +264,7 @@ namespace Datos.DatosMySQL
         /// <param name="procedimientoAlmacenado">El nombre del procedimiento almacenado en la base de datos.</param>
         /// <param name="args">Los valores de los parametros del procedimiento almacenado.</param>
         /// <returns>Retorna el numero de registros modificados en la base de datos y los valores de parametros de salida.</returns>
-        /// <exception cref="SqlException">Cuando no puede ejecutar el comando.</exception>
+        /// <exception cref="MySqlException">Cuando no puede ejecutar el comando.</exception>
         /// <remarks>
         /// Indica que se espera un resultado a traves de ValorEscalar.
         /// </remarks>
